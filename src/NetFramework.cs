@@ -266,6 +266,16 @@ namespace TcpFramework
 		{
 			return m_Encoding.GetString( data, 0, iSize );
 		}
+
+		/// <summary>
+		///\if ENGLISH
+		/// Create a decoder that keeps the bytes of a character split between two receives
+		///\endif
+		/// </summary>
+		public Decoder GetDecoder()
+		{
+			return m_Encoding.GetDecoder();
+		}
 	}
 
 	/// <summary>
@@ -474,6 +484,7 @@ namespace TcpFramework
 			Session		session		= (Session)objSession;
 			NetEventArgs	e		= new NetEventArgs( session );
 			byte[]		buffer		= new byte[8192];
+			Decoder		decoder		= m_Coder.GetDecoder();
 			string		strRest		= "";
 			int			iSize;
 
@@ -481,7 +492,9 @@ namespace TcpFramework
 			{
 				while( ( iSize = session.ClientSocket.Receive( buffer ) ) > 0 )
 				{
-					strRest	+= m_Coder.GetEncodingString( buffer, iSize );
+					char[]	chars	= new char[decoder.GetCharCount( buffer, 0, iSize )];
+					decoder.GetChars( buffer, 0, iSize, chars, 0 );
+					strRest	+= new string( chars );
 					foreach( string strDatagram in m_Resolver.Resolve( ref strRest ) )
 					{
 						lock( this )

@@ -113,6 +113,11 @@ public class ServerTests : IDisposable
 		Assert.Equal("text " + iID + " a", Next());
 		Send(client, "##");
 		Assert.Equal("text " + iID + " b", Next());
+		byte[] data = Encoding.UTF8.GetBytes("é##");
+		client.GetStream().Write(data, 0, 1);
+		Thread.Sleep(100);
+		client.GetStream().Write(data, 1, data.Length - 1);
+		Assert.Equal("text " + iID + " é", Next());
 	}
 
 	[Fact]
