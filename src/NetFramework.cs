@@ -257,18 +257,6 @@ namespace TcpFramework
 
 		/// <summary>
 		///\if ENGLISH
-		/// Decode the first iSize bytes of data
-		///\endif
-		/// </summary>
-		/// <param name="data">Bytes to decode</param>
-		/// <param name="iSize">Number of bytes to decode</param>
-		public string GetEncodingString( byte[] data, int iSize )
-		{
-			return m_Encoding.GetString( data, 0, iSize );
-		}
-
-		/// <summary>
-		///\if ENGLISH
 		/// Create a decoder that keeps the bytes of a character split between two receives
 		///\endif
 		/// </summary>
