@@ -332,7 +332,7 @@ namespace TcpFramework
 		/// Resolver that splits received text into datagrams
 		///\endif
 		/// </summary>
-		public DatagramResolver Resovlver
+		public DatagramResolver Resolver
 		{
 			get { return m_Resolver; }
 			set { m_Resolver = value; }

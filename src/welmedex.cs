@@ -44,15 +44,15 @@ namespace TcpFramework
 		/// <example>
 		/// <code>
 		/// // C#
-		///	   TcpFramework.DatagramResolver	resovlver	= new TcpFramework.DatagramResolver("##");
+		///	   TcpFramework.DatagramResolver	resolver	= new TcpFramework.DatagramResolver("##");
 		///	   // The end tag is "##"
 		///</code>
 		/// </example>
 		/// <example>
 		/// <code>
 		/// 'VisualBasic.NET
-		///	   Dim resovlver As TcpFramework.DatagramResolver
-		///	   resovlver = New TcpFramework.DatagramResolver("##")
+		///	   Dim resolver As TcpFramework.DatagramResolver
+		///	   resolver = New TcpFramework.DatagramResolver("##")
 		///	   'The end tag is "##"
 		///</code>
 		/// </example>
@@ -323,7 +323,7 @@ namespace TcpFramework
 			m_TcpServer = new TcpServer(System.Net.IPAddress.Parse(strIPAddress), iPort, iMaxClient, new Coder(Coder.EncodingMothord.UTF8), strSaveRecPath);
 			// The same tag is added to outgoing text in SendText and removed from incoming text in
 			// tcpServer_RecvData.
-			m_TcpServer.Resovlver = new DatagramResolver("##");
+			m_TcpServer.Resolver = new DatagramResolver("##");
 			m_TcpServer.ServerFull += new NetEvent(tcpServer_ServerFull);
 			m_TcpServer.ClientConn += new NetEvent(tcpServer_ClientConn);
 			m_TcpServer.ClientClose += new NetEvent(tcpServer_ClientClose);
@@ -425,7 +425,7 @@ namespace TcpFramework
 			{
 				// The end tag is added so the client can split messages at the same marker the
 				// server uses.
-				bResult		= m_TcpServer.SendText( session, strText + m_TcpServer.Resovlver.EndTag );
+				bResult		= m_TcpServer.SendText( session, strText + m_TcpServer.Resolver.EndTag );
 			}
 
 			return bResult;
