@@ -220,7 +220,7 @@ namespace TcpFramework
 		/// Encoding of the text
 		///\endif
 		/// </summary>
-		public enum EncodingMothord
+		public enum EncodingMethod
 		{
 			/// <summary>
 			///\if ENGLISH
@@ -237,8 +237,8 @@ namespace TcpFramework
 		/// Create the coder for the given encoding
 		///\endif
 		/// </summary>
-		/// <param name="eMothord">Encoding of the text</param>
-		public Coder( EncodingMothord eMothord )
+		/// <param name="eMethod">Encoding of the text</param>
+		public Coder( EncodingMethod eMethod )
 		{
 			// UTF8 is the only encoding.
 			m_Encoding	= Encoding.UTF8;

@@ -320,7 +320,7 @@ namespace TcpFramework
 		{
 			// IPAddress.Parse throws FormatException for text that is not an IP address. All text
 			// is encoded as UTF-8.
-			m_TcpServer = new TcpServer(System.Net.IPAddress.Parse(strIPAddress), iPort, iMaxClient, new Coder(Coder.EncodingMothord.UTF8), strSaveRecPath);
+			m_TcpServer = new TcpServer(System.Net.IPAddress.Parse(strIPAddress), iPort, iMaxClient, new Coder(Coder.EncodingMethod.UTF8), strSaveRecPath);
 			// The same tag is added to outgoing text in SendText and removed from incoming text in
 			// tcpServer_RecvData.
 			m_TcpServer.Resolver = new DatagramResolver("##");
